@@ -527,7 +527,7 @@ namespace AltaRio
                     string known;
                     if (!d.TryGetValue(key, out known)) continue;
                     string name = z.GetString("vp_shipname", "");
-                    string fresh = name + "|" + s.transform.position.x.ToString("0", CultureInfo.InvariantCulture) + "|" + s.transform.position.z.ToString("0", CultureInfo.InvariantCulture);
+                    string fresh = name.Replace(";", "").Replace("=", "").Replace("|", "") + "|" + s.transform.position.x.ToString("0", CultureInfo.InvariantCulture) + "|" + s.transform.position.z.ToString("0", CultureInfo.InvariantCulture);
                     if (name.Length == 0) { d.Remove(key); changed = true; }
                     else if (fresh != known) { d[key] = fresh; changed = true; }
                 }
