@@ -182,7 +182,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     // The engine's player loop: each call is one frame, FixedUpdate then Update on every live, enabled behaviour.
@@ -190,7 +189,6 @@ namespace UnityEngine
     {
         public static void Frame(float deltaTime)
         {
-            Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             foreach (string message in new[] { "FixedUpdate", "Update" })
                 foreach (Behaviour b in Object.FindObjectsOfType<Behaviour>())
