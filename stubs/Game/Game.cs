@@ -136,7 +136,6 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) { return Get(name, defaultValue); }
     public float GetFloat(string name, float defaultValue = 0f) { return Get(name, defaultValue); }
     public void SetOwner(long uid) { m_owner = uid; }
-    public long GetOwner() { return m_owner; }
 
     private T Get<T>(string name, T defaultValue)
     {
@@ -284,7 +283,7 @@ public class EnvMan : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
+    public enum PinType { Icon4 }
 
     public class PinData
     {
