@@ -59,10 +59,10 @@ namespace AltaRio
             // LargeSet is rebuilt whenever any config entry changes, so edits to IcebreakerShips
             // apply to ships built afterwards. The match is ordinal and case-sensitive against the
             // prefab name with "(Clone)" removed.
-            LargeSet = new HashSet<string>(LargeShips.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
+            LargeSet = new HashSet<string>(Array.ConvertAll(LargeShips.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), n => n.Trim()), StringComparer.Ordinal);
             // This handler fires for every setting, not only LargeShips. Rebuilding the set is
             // cheap, so no filter is applied.
-            Config.SettingChanged += (s, e) => LargeSet = new HashSet<string>(LargeShips.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.Ordinal);
+            Config.SettingChanged += (s, e) => LargeSet = new HashSet<string>(Array.ConvertAll(LargeShips.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), n => n.Trim()), StringComparer.Ordinal);
             // Perk levels and texts are read once here. Config changes made later do not update
             // the ladder card until the game restarts.
             DraravoProfessions.Api.RegisterLadder(Prof, "AltaRio 1.0.5",

@@ -117,7 +117,7 @@ namespace Tests
                 tune.Value = 2f;
                 knarr.GetSailForce(1f, 0.02f);
                 Assert.Equal(matched * 2f, knarr.m_sailForceFactor, 5);
-                File.WriteAllText(cfg.ConfigFilePath, "[Ship Speed]\nTune = 0.5\n\n[Perks]\nIcebreakerShips = Karve\n");
+                File.WriteAllText(cfg.ConfigFilePath, "[Ship Speed]\nTune = 0.5\n\n[Perks]\nIcebreakerShips = Raft, Karve\n");
                 cfg.Reload();
                 knarr.GetSailForce(1f, 0.02f);
                 Assert.Equal(matched * 0.5f, knarr.m_sailForceFactor, 5);
