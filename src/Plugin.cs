@@ -65,7 +65,7 @@ namespace AltaRio
             Config.SettingChanged += (s, e) => LargeSet = new HashSet<string>(Array.ConvertAll(LargeShips.Value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries), n => n.Trim()), StringComparer.Ordinal);
             // Perk levels and texts are read once here. Config changes made later do not update
             // the ladder card until the game restarts.
-            DraravoProfessions.Api.RegisterLadder(Prof, "AltaRio 1.0.5",
+            DraravoProfessions.Api.RegisterLadder(Prof, "AltaRio " + Version,
                 "Smoothbrain Sailing: faster ships, less ship damage and a bigger map reveal at sea. Ships added by mods are built by sailors, by tier.",
                 new DraravoProfessions.Api.Perk(CrewLevel.Value, "Crew bonus", "When you steer, +" + P(CrewPer.Value) + " speed for each other player aboard, up to +" + P(CrewMax.Value) + "."),
                 new DraravoProfessions.Api.Perk(NameLevel.Value, "Christening", "Name ships you built: Shift + use on the rudder. The name shows on hover and on your map."),
