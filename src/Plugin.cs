@@ -67,13 +67,13 @@ namespace AltaRio
             // the ladder card until the game restarts.
             DraravoProfessions.Api.RegisterLadder(Prof, "AltaRio " + Version,
                 "Smoothbrain Sailing: faster ships, less ship damage and a bigger map reveal at sea. Ships added by mods are built by sailors, by tier.",
-                new DraravoProfessions.Api.Perk(CrewLevel.Value, "Crew bonus", "When you steer, +" + P(CrewPer.Value) + " speed for each other player aboard, up to +" + P(CrewMax.Value) + "."),
+                new DraravoProfessions.Api.Perk(CrewLevel.Value, "Crew bonus", "When you steer, +" + Percent(CrewPer.Value) + " speed for each other player aboard, up to +" + Percent(CrewMax.Value) + "."),
                 new DraravoProfessions.Api.Perk(NameLevel.Value, "Christening", "Name ships you built: Shift + use on the rudder. The name shows on hover and on your map."),
                 new DraravoProfessions.Api.Perk(PatchLevel.Value, "Hull patch", "Repair the ship you're on, at sea, for " + PatchCost.Value.Replace(":", " ").Replace(",", ", ") + " (button below)."),
-                new DraravoProfessions.Api.Perk(StormLevel.Value, "Storm rider", "+" + P(StormBonus.Value) + " sail speed in storms and strong wind while you steer."),
+                new DraravoProfessions.Api.Perk(StormLevel.Value, "Storm rider", "+" + Percent(StormBonus.Value) + " sail speed in storms and strong wind while you steer."),
                 new DraravoProfessions.Api.Perk(IceLevel.Value, "Icebreaker", "Larger ships you build smash winter ice floes without damage and can keep sailing through the frozen ocean at reduced speed."),
                 new DraravoProfessions.Api.Perk(ChartLevel.Value, "Sea chart", "While you steer, everyone aboard reveals the map at your radius."),
-                new DraravoProfessions.Api.Perk(AdmiralLevel.Value, "Admiral", "Ships you build have +" + P(AdmiralHealth.Value) + " health and show \"Built by <name>\"."));
+                new DraravoProfessions.Api.Perk(AdmiralLevel.Value, "Admiral", "Ships you build have +" + Percent(AdmiralHealth.Value) + " health and show \"Built by <name>\"."));
             // The action's level is fixed at registration. HullPatch returns the string shown to
             // the player in every case.
             DraravoProfessions.Content.AddAction(Prof, PatchLevel.Value, "Patch the hull of this ship", HullPatch);
@@ -89,7 +89,7 @@ namespace AltaRio
             Logger.LogInfo("AltaRio " + Version + " loaded.");
         }
 
-        internal static string P(float f) { return Mathf.RoundToInt(f * 100f) + "%"; }
+        internal static string Percent(float f) { return Mathf.RoundToInt(f * 100f) + "%"; }
         /// <summary>
         /// Instantiated objects carry a "(Clone)" suffix. Everything from it onward is cut, so
         /// "VikingShip(Clone)" becomes "VikingShip" and can be matched against LargeSet.
